@@ -488,9 +488,8 @@ namespace CalvaLia.SetupHelper
         private void SetUninstalledSelection()
         {
             foreach (var t in terminals) {
-                // Rows with the completion status set by the setup do not start with "Already", so
-                // they count as uninstalled here.
-                t.IsSelected = !t.Status.StartsWith("Already", StringComparison.OrdinalIgnoreCase);
+                // A status that holds "Already", the completion status included, is installed.
+                t.IsSelected = t.Status.IndexOf("Already", StringComparison.OrdinalIgnoreCase) < 0;
             }
             gridTerminals.Refresh();
             Log("Seleksi diperbarui: Hanya terminal yang belum memiliki EA yang dipilih.", ColorTranslator.FromHtml("#38bdf8"));
@@ -498,21 +497,20 @@ namespace CalvaLia.SetupHelper
 
         private void GridTerminals_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // Checks are made in this order. The completion text also contains "Already
-            // Installed", so it matches the first branch and is shown green.
+            // The completion text also contains "Already Installed", so it is tested first.
             if (gridTerminals.Columns[e.ColumnIndex].Name == "colStatus" || gridTerminals.Columns[e.ColumnIndex].DataPropertyName == "Status") {
                 if (e.Value != null) {
                     string val = e.Value.ToString();
-                    if (val.IndexOf("Already", StringComparison.OrdinalIgnoreCase) >= 0) {
+                    if (val.IndexOf("Selesai", StringComparison.OrdinalIgnoreCase) >= 0 || val.IndexOf("✓", StringComparison.OrdinalIgnoreCase) >= 0) {
+                        e.CellStyle.ForeColor = ColorTranslator.FromHtml("#2dd4bf"); // Teal - Newly Completed
+                        e.CellStyle.Font = new Font(gridTerminals.Font, FontStyle.Bold);
+                        e.CellStyle.SelectionForeColor = ColorTranslator.FromHtml("#99f6e4");
+                    } else if (val.IndexOf("Already", StringComparison.OrdinalIgnoreCase) >= 0) {
                         e.CellStyle.ForeColor = ColorTranslator.FromHtml("#34d399"); // Green - Already Installed
                         e.CellStyle.SelectionForeColor = ColorTranslator.FromHtml("#a7f3d0");
                     } else if (val.IndexOf("Not Installed", StringComparison.OrdinalIgnoreCase) >= 0 || val.IndexOf("Belum", StringComparison.OrdinalIgnoreCase) >= 0) {
                         e.CellStyle.ForeColor = ColorTranslator.FromHtml("#fbbf24"); // Amber - Not Installed
                         e.CellStyle.SelectionForeColor = ColorTranslator.FromHtml("#fef08a");
-                    } else if (val.IndexOf("Selesai", StringComparison.OrdinalIgnoreCase) >= 0 || val.IndexOf("✓", StringComparison.OrdinalIgnoreCase) >= 0) {
-                        e.CellStyle.ForeColor = ColorTranslator.FromHtml("#2dd4bf"); // Teal - Newly Completed
-                        e.CellStyle.Font = new Font(gridTerminals.Font, FontStyle.Bold);
-                        e.CellStyle.SelectionForeColor = ColorTranslator.FromHtml("#99f6e4");
                     }
                 }
             }
@@ -638,8 +636,7 @@ namespace CalvaLia.SetupHelper
                         CreatePresetFile(t, username, serverUrl);
                     }
 
-                    // This text does not start with "Already". It affects the counts and selection
-                    // until the next scan.
+                    // This text holds "Already", so "Hanya Belum Ada" treats the row as installed.
                     t.Status = "✓ Selesai Terpasang (Already Installed)";
                     success++;
                 }
