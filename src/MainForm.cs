@@ -1106,10 +1106,11 @@ namespace CalvaLia.SetupHelper
             if (gridTerminals.SelectedRows.Count == 0) return;
             TerminalInfo t = (TerminalInfo)gridTerminals.SelectedRows[0].DataBoundItem;
             string path = (t.Platform == "MT5") ? Path.Combine(t.DataPath, "MQL5") : Path.Combine(t.DataPath, "MQL4");
+            // The path is quoted so that a space or backslash in it stays part of the one argument.
             if (Directory.Exists(path)) {
-                Process.Start("explorer.exe", path);
+                Process.Start("explorer.exe", "\"" + path + "\"");
             } else {
-                Process.Start("explorer.exe", t.DataPath);
+                Process.Start("explorer.exe", "\"" + t.DataPath + "\"");
             }
         }
 

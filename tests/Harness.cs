@@ -77,7 +77,7 @@ namespace CalvaLia.SetupHelper.Tests
                     if (f == Form) continue;
                     DialogResult answer = Dialogs.Count < answers.Length ? answers[Dialogs.Count] : DialogResult.OK;
                     Dialogs.Add(f.Text);
-                    Button b = f.Controls.OfType<Button>().FirstOrDefault(x => x.DialogResult == answer || x.Text.Replace("&", "") == answer.ToString());
+                    Button b = f.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == answer.ToString());
                     if (b != null) b.PerformClick(); else f.Close();
                     break;
                 }
