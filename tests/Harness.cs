@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using CalvaLia.SetupHelper;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,12 +42,11 @@ namespace CalvaLia.SetupHelper.Tests
             return dataPath;
         }
 
-        public MainForm Start()
+        public void Start()
         {
             Form = new MainForm();
             Form.Show();
             Application.DoEvents();
-            return Form;
         }
 
         public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Any).GetValue(Form);
@@ -84,15 +82,12 @@ namespace CalvaLia.SetupHelper.Tests
             };
             timer.Start();
             try {
-                Call(control, method, args);
+                control.GetType().GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == 1).Invoke(control, new object[] { args });
             } finally {
                 timer.Stop();
                 timer.Dispose();
             }
         }
-
-        static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
 
         public void Dispose()
         {
