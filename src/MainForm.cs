@@ -268,6 +268,7 @@ namespace CalvaLia.SetupHelper
                 HttpWebResponse resp = webEx.Response as HttpWebResponse;
                 if (resp != null)
                     msg += $" (HTTP {(int)resp.StatusCode} {resp.StatusDescription})";
+                webEx.Response?.Close();
                 Log($"✗ Gagal terhubung ke server: {msg}", ColorTranslator.FromHtml("#f87171"));
                 MessageBox.Show($"Gagal terhubung ke server:\n{msg}", "Error Koneksi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } catch (Exception ex) {
@@ -895,16 +896,20 @@ namespace CalvaLia.SetupHelper
                     if (existing.Length == 4388) {
                         Array.Copy(existing, buffer, 4388);
                         // Blok URL dimulai pada offset 292, terdiri dari 16 string x 256 byte
+                        string carry = "";
                         for (int i = 0; i < 16; i++) {
                             // Each 256-byte slot is UTF-16, so it holds 128 characters. Slot i
                             // starts at 292 + 256·i; for example, slot 15 starts at 4132 and ends
                             // at 4388.
                             int offset = 292 + (i * 256);
-                            string chunk = Encoding.Unicode.GetString(buffer, offset, 256);
+                            string chunk = carry + Encoding.Unicode.GetString(buffer, offset, 256);
                             // Text after the first NUL in a slot is ignored. A slot can hold
                             // several URLs separated by semicolons, and duplicates are removed by
-                            // ContainsUrl.
+                            // ContainsUrl. A slot without a NUL goes on in the next one, as the
+                            // list written below is one string across the slots.
                             int nullIdx = chunk.IndexOf('\0');
+                            carry = (nullIdx < 0 && i < 15) ? chunk : "";
+                            if (carry.Length > 0) continue;
                             if (nullIdx >= 0) chunk = chunk.Substring(0, nullIdx);
                             chunk = chunk.Trim();
                             if (!string.IsNullOrEmpty(chunk)) {
@@ -918,7 +923,7 @@ namespace CalvaLia.SetupHelper
                             }
                         }
                     }
-                } catch { }
+                } catch (IOException) { throw; } catch { }
             }
 
             // Tambahkan URL portal CalvaLia jika belum ada
@@ -963,15 +968,17 @@ namespace CalvaLia.SetupHelper
         private void UpdateIniSection(string iniPath, string section, Dictionary<string, string> keyValues)
         {
             List<string> lines = new List<string>();
+            keyValues = new Dictionary<string, string>(keyValues, StringComparer.OrdinalIgnoreCase);
             
             if (File.Exists(iniPath)) {
                 // Reading is retried up to 5 times, 200 ms apart, because a terminal that is still
-                // closing may hold the file open.
+                // closing may hold the file open. The last failure propagates, so that a file that
+                // could not be read is not overwritten.
                 for (int attempts = 0; attempts < 5; attempts++) {
                     try {
                         lines.AddRange(File.ReadAllLines(iniPath));
                         break;
-                    } catch (IOException) {
+                    } catch (IOException) when (attempts < 4) {
                         System.Threading.Thread.Sleep(200);
                     }
                 }
@@ -1165,8 +1172,9 @@ namespace CalvaLia.SetupHelper
 
         /// <summary>
         /// Matches running terminal.exe or terminal64.exe processes whose image path starts with
-        /// the row's install folder. The comparison is a plain prefix test that ignores case. When
-        /// the path is unreadable, it falls back to finding the broker name in the window title.
+        /// the row's install folder. The comparison is a prefix test that ignores case and must end
+        /// at a path separator, so "C:\MT4 B" is not inside "C:\MT4". When the path is unreadable,
+        /// it falls back to finding the broker name in the window title.
         /// </summary>
         private List<Process> GetProcessesForTerminal(TerminalInfo t) {
             List<Process> result = new List<Process>();
@@ -1181,7 +1189,8 @@ namespace CalvaLia.SetupHelper
             foreach (var p in all) {
                 string procPath = GetProcessPath(p);
                 if (!string.IsNullOrEmpty(procPath)) {
-                    if (procPath.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase)) {
+                    if (procPath.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase) &&
+                        procPath.Length > targetDir.Length && "\\/".IndexOf(procPath[targetDir.Length]) >= 0) {
                         result.Add(p);
                     }
                 } else {

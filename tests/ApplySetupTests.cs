@@ -70,7 +70,9 @@ namespace CalvaLia.SetupHelper.Tests
                 File.WriteAllText(Path.Combine(c5, "common.ini"), common);
                 File.WriteAllText(Path.Combine(c4, "terminal.ini"), "[Charts]\nMaxBars=5000\n");
                 byte[] oldExperts = new byte[4388];
+                string longUrl = "https://long.example/" + new string('x', 100);
                 Encoding.Unicode.GetBytes("https://old.example/;https://other.example").CopyTo(oldExperts, 292);
+                Encoding.Unicode.GetBytes(longUrl).CopyTo(oldExperts, 292 + 256);
                 File.WriteAllBytes(Path.Combine(c4, "experts.ini"), oldExperts);
                 h.Start();
 
@@ -92,10 +94,26 @@ namespace CalvaLia.SetupHelper.Tests
 
                 byte[] written = File.ReadAllBytes(Path.Combine(c4, "experts.ini"));
                 Assert.Equal(4388, written.Length);
-                Assert.Equal("https://calvalia.example;https://old.example;https://other.example", Encoding.Unicode.GetString(written, 292, 4096).TrimEnd('\0'));
+                Assert.Equal("https://calvalia.example;https://old.example;https://other.example;" + longUrl, Encoding.Unicode.GetString(written, 292, 4096).TrimEnd('\0'));
                 Assert.Equal(oldExperts, File.ReadAllBytes(Path.Combine(c4, "experts.ini.bak")));
-                Assert.Contains("Total 3 URL terdaftar", h.Log);
+                Assert.Contains("Total 4 URL terdaftar", h.Log);
+
+                // A file that stays locked through the reads is left as it is, not overwritten.
+                string[] before = File.ReadAllLines(Path.Combine(c5, "common.ini"));
+                ClickWithLocked(h, Path.Combine(c5, "common.ini"), 1600);
+                Assert.Equal(before, File.ReadAllLines(Path.Combine(c5, "common.ini")));
+                ClickWithLocked(h, Path.Combine(c4, "experts.ini"), 900);
+                Assert.Equal(written, File.ReadAllBytes(Path.Combine(c4, "experts.ini")));
+                Assert.Contains("✗ ERROR pada C4: ", h.Log);
             }
+        }
+
+        static void ClickWithLocked(Harness h, string file, int ms)
+        {
+            FileStream held = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            var release = System.Threading.Tasks.Task.Delay(ms).ContinueWith(_ => held.Dispose());
+            h.Click("btnApplySetup");
+            release.Wait();
         }
 
         [Fact]

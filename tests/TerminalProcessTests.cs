@@ -61,7 +61,7 @@ namespace CalvaLia.SetupHelper.Tests
         public void CloseEndsTheRunningTerminalOfTheRowOnly()
         {
             using (Harness h = new Harness()) {
-                string alpha = Path.Combine(h.Root, "install", "Alpha"), beta = Path.Combine(h.Root, "install", "Beta");
+                string alpha = Path.Combine(h.Root, "install", "Alpha"), beta = alpha + " Beta";
                 Process mine = RunningTerminal(alpha), other = RunningTerminal(beta);
                 try {
                     h.AddTerminal("A5", "MQL5", alpha);
