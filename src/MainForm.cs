@@ -240,7 +240,7 @@ namespace CalvaLia.SetupHelper
 
             Log($"Menguji koneksi ke server: {urlToTest} ...", ColorTranslator.FromHtml("#38bdf8"));
             try {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(urlToTest);
                 request.Timeout = 10000;
@@ -1282,7 +1282,7 @@ namespace CalvaLia.SetupHelper
         {
             // The protocol set is applied once at start, before any request is created.
             try {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             } catch {}
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
