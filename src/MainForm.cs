@@ -95,11 +95,11 @@ namespace CalvaLia.SetupHelper
             btnCopyUrl = new Button { Text = "📋 Salin URL", Location = new Point(483, 64), Width = 95, Height = 24, BackColor = ColorTranslator.FromHtml("#1e293b"), ForeColor = ColorTranslator.FromHtml("#38bdf8"), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5F) };
             btnCopyUrl.FlatAppearance.BorderColor = ColorTranslator.FromHtml("#334155");
             btnCopyUrl.Click += (s, e) => {
-                string urlParams = txtServerUrl.Text.Trim();
-                if (!string.IsNullOrEmpty(urlParams)) {
-                    try { Clipboard.SetText(urlParams); } catch {}
-                    Log("✓ URL Server disalin ke clipboard: " + urlParams, Color.FromArgb(52, 211, 153));
-                    MessageBox.Show($"URL WebRequest telah disalin ke Clipboard:\n\n{urlParams}\n\nAnda dapat langsung paste (Ctrl+V) ke dalam daftar 'Allow WebRequest for listed URL' di MetaTrader (Tools -> Options -> tab 'Expert Advisors').", "URL Berhasil Disalin", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                string url = txtServerUrl.Text.Trim();
+                if (!string.IsNullOrEmpty(url)) {
+                    try { Clipboard.SetText(url); } catch {}
+                    Log("✓ URL Server disalin ke clipboard: " + url, Color.FromArgb(52, 211, 153));
+                    MessageBox.Show($"URL WebRequest telah disalin ke Clipboard:\n\n{url}\n\nAnda dapat langsung paste (Ctrl+V) ke dalam daftar 'Allow WebRequest for listed URL' di MetaTrader (Tools -> Options -> tab 'Expert Advisors').", "URL Berhasil Disalin", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             };
 
@@ -779,14 +779,14 @@ namespace CalvaLia.SetupHelper
             {
                 string terminalIni = Path.Combine(destDir, "terminal.ini");
                 BackupConfigFile(terminalIni);
-                Dictionary<string, string> vals1 = new Dictionary<string, string>
+                Dictionary<string, string> vals = new Dictionary<string, string>
                 {
                     { "AllowLiveTrading", "1" },
                     { "AllowDllImport", "1" },
                     { "Enabled", "1" },
                     { "WebRequest", "1" }
                 };
-                UpdateIniSection(terminalIni, "Experts", vals1);
+                UpdateIniSection(terminalIni, "Experts", vals);
 
                 string expIni = Path.Combine(destDir, "experts.ini");
                 BackupConfigFile(expIni);
