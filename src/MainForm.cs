@@ -380,18 +380,14 @@ namespace CalvaLia.SetupHelper
             if (platform == "MT5") {
                 string expertsDir = Path.Combine(dataPath, "MQL5\\Experts");
                 if (Directory.Exists(expertsDir)) {
-                    hasMaster = File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT5.ex5")) ||
-                                File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT5.ex5"));
-                    hasSlave = File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT5.ex5")) ||
-                               File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT5.ex5"));
+                    hasMaster = File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT5.ex5"));
+                    hasSlave = File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT5.ex5"));
                 }
             } else {
                 string expertsDir = Path.Combine(dataPath, "MQL4\\Experts");
                 if (Directory.Exists(expertsDir)) {
-                    hasMaster = File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT4.ex4")) ||
-                                File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT4.ex4"));
-                    hasSlave = File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT4.ex4")) ||
-                               File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT4.ex4"));
+                    hasMaster = File.Exists(Path.Combine(expertsDir, "CalvaLia_Master_MT4.ex4"));
+                    hasSlave = File.Exists(Path.Combine(expertsDir, "CalvaLia_Slave_MT4.ex4"));
                 }
             }
 
@@ -689,11 +685,9 @@ namespace CalvaLia.SetupHelper
 
                 if (t.Role == "MASTER" || t.Role == "BOTH") {
                     CopyEAFile("CalvaLia_Master_MT5.ex5", sourceDir, expertsDir);
-                    CopyEAFile("CalvaLia_Master_MT5.ex5", sourceDir, expertsDir);
                     Log($"   [+] Master EA MT5 (.ex5) disalin ke MQL5\\Experts\\");
                 }
                 if (t.Role == "SLAVE" || t.Role == "BOTH") {
-                    CopyEAFile("CalvaLia_Slave_MT5.ex5", sourceDir, expertsDir);
                     CopyEAFile("CalvaLia_Slave_MT5.ex5", sourceDir, expertsDir);
                     Log($"   [+] Slave EA MT5 (.ex5) disalin ke MQL5\\Experts\\");
                 }
@@ -705,11 +699,9 @@ namespace CalvaLia.SetupHelper
 
                 if (t.Role == "MASTER" || t.Role == "BOTH") {
                     CopyEAFile("CalvaLia_Master_MT4.ex4", sourceDir, expertsDir);
-                    CopyEAFile("CalvaLia_Master_MT4.ex4", sourceDir, expertsDir);
                     Log($"   [+] Master EA MT4 (.ex4) disalin ke MQL4\\Experts\\");
                 }
                 if (t.Role == "SLAVE" || t.Role == "BOTH") {
-                    CopyEAFile("CalvaLia_Slave_MT4.ex4", sourceDir, expertsDir);
                     CopyEAFile("CalvaLia_Slave_MT4.ex4", sourceDir, expertsDir);
                     Log($"   [+] Slave EA MT4 (.ex4) disalin ke MQL4\\Experts\\");
                 }
@@ -1098,11 +1090,8 @@ namespace CalvaLia.SetupHelper
 
             File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Master_Default.set"), mSet.ToString());
             File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Slave_Default.set"), sSet.ToString());
-            File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Master_Default.set"), mSet.ToString());
-            File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Slave_Default.set"), sSet.ToString());
 
             string activeSet = t.Role == "SLAVE" ? sSet.ToString() : mSet.ToString();
-            File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Default.set"), activeSet);
             File.WriteAllText(Path.Combine(presetsDir, $"{BRAND_NAME}_Default.set"), activeSet);
 
             Log($"   [✓] File Preset tersimpan di Presets\\: {BRAND_NAME}_Master_Default.set & {BRAND_NAME}_Slave_Default.set", ColorTranslator.FromHtml("#34d399"));
